@@ -219,14 +219,15 @@ namespace SFTPRemittanceDownload
                     {
                         MessageBox.Show(ex.Message);
                     }
-                    Close();
+                    allFilesSuccessfullyDownloaded = false;
+                    Dispatcher.Invoke(() => Close());
                 }
 
                 // Indicate download completion by inserting a message in the UI
                 downloadCompletionMessage = string.Empty;
 
-                // Only a size mismatch clears this flag; files the user declined to replace leave
-                // it set.
+                // A size mismatch or an exception clears this flag; files the user declined to
+                // replace leave it set.
                 if (allFilesSuccessfullyDownloaded == true)
                 {
                     downloadCompletionMessage = "Download Complete!";
