@@ -277,8 +277,8 @@ namespace SFTPRemittanceUploadWPF
         public void UploadProgressChanged(object sender, ProgressChangedEventArgs e)
         {
             // ProgressPercentage carries a file count from ReportProgress, not a percentage, and
-            // is added to the bar's current value.
-            progressBar1.Value += e.ProgressPercentage;
+            // becomes the bar's value.
+            progressBar1.Value = e.ProgressPercentage;
             // The text is computed from the count: with 2 files, a report of 1 shows 50% and a
             // report of 2 shows 100%. Setting Text here replaces the XAML binding.
             progressPercentage.Text = string.Format("{0:0}%", e.ProgressPercentage / totalNumberOfLocalFiles * 100);
