@@ -83,14 +83,15 @@ namespace TalraZo.Tests
         }
 
         [Theory]
-        [InlineData(6)]
-        [InlineData(5)]
-        public void BackupRMDataCopiesEachFileBesideTheSource(int present)
+        [InlineData("")]
+        [InlineData("rmp")]
+        public void BackupRMDataCopiesEachFileBesideTheSource(string missing)
         {
             string data = Path.Combine(folder, "data");
             string backup = Path.Combine(folder, "backup");
             Directory.CreateDirectory(data);
-            foreach (string extension in extensions.Take(present))
+            string[] present = extensions.Where(extension => extension != missing).ToArray();
+            foreach (string extension in present)
             {
                 File.WriteAllText(Path.Combine(data, "Shop." + extension), extension);
             }
@@ -100,14 +101,14 @@ namespace TalraZo.Tests
 
             string target = Directory.GetDirectories(Path.Combine(backup, "Shop")).Single();
             Assert.Contains(Path.GetFileName(target), new[] { "Main (" + before + ")", "Main (" + DateTime.Now.ToString("yyyy-MM-dd HHmm") + ")" });
-            foreach (string extension in extensions.Take(present))
+            foreach (string extension in present)
             {
                 Assert.Equal(extension, File.ReadAllText(Path.Combine(target, "Shop." + extension)));
             }
-            Assert.Equal(present, Directory.GetFiles(target).Length);
-            // Each missing file shows its own copy error naming it.
-            Assert.Equal(extensions.Length - present, texts.Count);
-            Assert.All(extensions.Skip(present), extension => Assert.Contains(texts, text => text.Contains("Shop." + extension)));
+            Assert.Equal(present.Length, Directory.GetFiles(target).Length);
+            // A missing file shows its own copy error, and the files after it are still copied.
+            Assert.Equal(extensions.Length - present.Length, texts.Count);
+            Assert.All(texts, text => Assert.Contains("Shop." + missing, text));
         }
 
         [Theory]
