@@ -105,8 +105,9 @@ namespace SFTPRemittanceUploadWPF
             }
             catch (Exception e)
             {
-                MessageBox.Show("The process failed: {0}", e.ToString());
+                MessageBox.Show(string.Format("The process failed: {0}", e.ToString()));
                 Application.Current.Shutdown();
+                return;
             }
 
             sftpOne = new SFTP(host, port, username, string.Empty, pathToPrivateKey, privateKeyPhrase, remoteDirectory);
@@ -140,7 +141,7 @@ namespace SFTPRemittanceUploadWPF
                 {
                     string firstLineOfTXTFile;
 
-                    using (FileStream fileOne = new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite))
+                    using (FileStream fileOne = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                     using (StreamReader fileTwo = new StreamReader(fileOne))
                     {
                         firstLineOfTXTFile = fileTwo.ReadLine();
@@ -218,7 +219,7 @@ namespace SFTPRemittanceUploadWPF
         {
             FileInfo fileInfo = new FileInfo(filePath);
 
-            var sftp = new Renci.SshNet.SftpClient(sftpOne.connection);
+            using var sftp = new Renci.SshNet.SftpClient(sftpOne.connection);
 			try
 			{
 				sftp.Connect();
@@ -282,7 +283,15 @@ namespace SFTPRemittanceUploadWPF
                 {
                     MessageBox.Show(ex.Message);
                 }
+                else
+                {
+                    MessageBox.Show(ex.Message);
+                }
                 this.Close();
+            }
+            finally
+            {
+                Mouse.OverrideCursor = null;
             }
         }
         private void OpenItem_Click(object sender, EventArgs e)
@@ -306,7 +315,7 @@ namespace SFTPRemittanceUploadWPF
 			}
 			catch (Exception ex)
             {
-				MessageBox.Show("This process failed: {0}", ex.ToString());
+				MessageBox.Show(string.Format("This process failed: {0}", ex.ToString()));
 			}
 
 			Application.Current.Shutdown();
@@ -383,7 +392,7 @@ namespace SFTPRemittanceUploadWPF
             }
             catch (Exception ex)
             {
-                MessageBox.Show("This process failed: {0}", ex.ToString());
+                MessageBox.Show(string.Format("This process failed: {0}", ex.ToString()));
             }
             base.OnClosing(e);
         }
