@@ -149,7 +149,7 @@ namespace SFTPRemittanceDownload
 
                         // The using block closes the local stream before FileInfo reads the file's
                         // length below.
-                        using (Stream saveFile = File.OpenWrite(Path.Combine(_destinationDirectory, _remoteFiles[i].Name)))
+                        using (Stream saveFile = File.Create(Path.Combine(_destinationDirectory, _remoteFiles[i].Name)))
                         {
                             // SFTP paths are joined with "/" rather than Path.Combine, which would
                             // use the local separator.
