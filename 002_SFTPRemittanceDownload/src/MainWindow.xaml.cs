@@ -12,6 +12,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Security;
+using System.Security.AccessControl;
+using System.Security.Principal;
 using System.Windows;
 using Microsoft.Win32;
 using Renci.SshNet;
@@ -36,8 +38,8 @@ namespace SFTPRemittanceDownload
         private const string privateKeyPhrase = "<private-key-passphrase>";
 
         /// <summary>
-        /// The key file is written under the machine-wide application data folder, so all users
-        /// share one copy.
+        /// The key file is written under the machine-wide application data folder, readable by the
+        /// current user only, and deleted once SFTP has read it.
         /// </summary>
         private readonly string privateKeyDirectory = Environment.GetFolderPath(
                 Environment.SpecialFolder.CommonApplicationData) + @"\MELBEREL";
@@ -109,7 +111,11 @@ namespace SFTPRemittanceDownload
                     Directory.CreateDirectory(privateKeyDirectory);
                     Console.WriteLine("This directory was created successfully at {0}. ", Directory.GetCreationTime(privateKeyDirectory));
                 }
-                using FileStream fs = new(privateKeyDirectory + @"\" + privateKeyName, FileMode.OpenOrCreate);
+                if (File.Exists(privateKeyDirectory + @"\" + privateKeyName))
+                {
+                    File.Delete(privateKeyDirectory + @"\" + privateKeyName);
+                }
+                using FileStream fs = new FileInfo(privateKeyDirectory + @"\" + privateKeyName).Create(FileMode.CreateNew, FileSystemRights.FullControl, FileShare.None, 4096, FileOptions.None, CurrentUserOnlySecurity());
                 using BinaryWriter writer = new(fs);
                 // Reads the whole embedded resource into memory and writes it in one call; the
                 // length is cast to int for ReadBytes.
@@ -132,9 +138,21 @@ namespace SFTPRemittanceDownload
             // The SFTP object receives the remittance root, while the organisation subfolder is
             // passed separately to the listing and the download.
             sftpConnection = new SFTP(host, port, username, password, pathToPrivateKey, privateKeyPhrase, rootToRemittanceFilePath);
+            File.Delete(pathToPrivateKey);
             // Runs synchronously on the UI thread, so the listing finishes before the constructor
             // returns.
             Download(organizationID, this.destinationDirectory);
+        }
+
+        private static FileSecurity CurrentUserOnlySecurity()
+        {
+            var security = new FileSecurity();
+            security.SetAccessRuleProtection(true, false);
+            using (WindowsIdentity identity = WindowsIdentity.GetCurrent())
+            {
+                security.AddAccessRule(new FileSystemAccessRule(identity.User, FileSystemRights.FullControl, AccessControlType.Allow));
+            }
+            return security;
         }
 
         /// <summary>
