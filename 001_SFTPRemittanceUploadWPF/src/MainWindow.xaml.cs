@@ -25,7 +25,7 @@ namespace SFTPRemittanceUploadWPF
         const string privateKeyPhrase = "<private-key-passphrase>";
         const string remoteDirectory = "/home/remit-user/remittance/";
 
-        SFTP sftpOne;
+        SFTP sftpConnection;
 
         public MainWindow()
         {
@@ -110,7 +110,7 @@ namespace SFTPRemittanceUploadWPF
                 return;
             }
 
-            sftpOne = new SFTP(host, port, username, string.Empty, pathToPrivateKey, privateKeyPhrase, remoteDirectory);
+            sftpConnection = new SFTP(host, port, username, string.Empty, pathToPrivateKey, privateKeyPhrase, remoteDirectory);
         }
         private static FileSecurity CurrentUserOnlySecurity()
         {
@@ -141,14 +141,14 @@ namespace SFTPRemittanceUploadWPF
                 {
                     string firstLineOfTXTFile;
 
-                    using (FileStream fileOne = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-                    using (StreamReader fileTwo = new StreamReader(fileOne))
+                    using (FileStream fileStream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                    using (StreamReader reader = new StreamReader(fileStream))
                     {
-                        firstLineOfTXTFile = fileTwo.ReadLine();
-                        secondLineOfTXTFile = fileTwo.ReadLine();
+                        firstLineOfTXTFile = reader.ReadLine();
+                        secondLineOfTXTFile = reader.ReadLine();
                         organizationID = secondLineOfTXTFile.Substring(1, 4) + "11";
 
-                        fileTwo.Close();
+                        reader.Close();
                         Console.ReadLine();
                         Console.WriteLine(firstLineOfTXTFile);
 
@@ -215,11 +215,11 @@ namespace SFTPRemittanceUploadWPF
             }
             return fileValid;
         }
-        private void UploadFile(string filePath, string fileName, string organizationID, SFTP sftpOne, bool rtfExists)
+        private void UploadFile(string filePath, string fileName, string organizationID, SFTP sftpConnection, bool rtfExists)
         {
             FileInfo fileInfo = new FileInfo(filePath);
 
-            using var sftp = new Renci.SshNet.SftpClient(sftpOne.connection);
+            using var sftp = new Renci.SshNet.SftpClient(sftpConnection.connection);
 			try
 			{
 				sftp.Connect();
@@ -235,7 +235,7 @@ namespace SFTPRemittanceUploadWPF
                 }
                 if (!sftp.Exists(remoteDirectory + organizations[organizationID] + "/" + fileName) || sftp.GetAttributes(remoteDirectory + organizations[organizationID] + "/" + fileName).Size != fileInfo.Length)
                 {
-                    UploadProgress uploadFile = new UploadProgress(filePath, organizations[organizationID], sftpOne, rtfExists)
+                    UploadProgress uploadFile = new UploadProgress(filePath, organizations[organizationID], sftpConnection, rtfExists)
                     {
                         WindowStartupLocation = WindowStartupLocation.CenterOwner,
                         Owner = this
@@ -251,7 +251,7 @@ namespace SFTPRemittanceUploadWPF
                     if (MessageBox.Show(messageBoxMessage, messageBoxTitle, messageBoxButton) == MessageBoxResult.Yes)
                     {
 
-                        UploadProgress uploadFile = new UploadProgress(filePath, organizations[organizationID], sftpOne, rtfExists)
+                        UploadProgress uploadFile = new UploadProgress(filePath, organizations[organizationID], sftpConnection, rtfExists)
                         {
                             WindowStartupLocation = WindowStartupLocation.CenterOwner,
                             Owner = this
@@ -375,7 +375,7 @@ namespace SFTPRemittanceUploadWPF
         {
             if (isFileValid)
             {
-                UploadFile(txtFilePath, txtFileName, organizationID, sftpOne, rtfExists);
+                UploadFile(txtFilePath, txtFileName, organizationID, sftpConnection, rtfExists);
             }
             else
             {

@@ -57,7 +57,7 @@ namespace SFTPRemittanceUploadWPF
         /// <summary>
         /// Storing the destination server credentials.
         /// </summary>
-        private readonly SFTP sftpOne;
+        private readonly SFTP sftpConnection;
         /// <summary>
         /// Total number of files to save to the destination SFTP server.
         /// </summary>
@@ -68,20 +68,20 @@ namespace SFTPRemittanceUploadWPF
         /// </summary>
         /// <param name="filePath"></param>
         /// <param name="organization"></param>
-        /// <param name="sftpOne"></param>
+        /// <param name="sftpConnection"></param>
         /// <param name="RTFExists">Boolean. Determines if a RTF file exists with the TXT or XML file.</param>
-        public UploadProgress(string filePath, string organization, SFTP sftpOne, bool RTFExists)
+        public UploadProgress(string filePath, string organization, SFTP sftpConnection, bool RTFExists)
         {
             InitializeComponent();
             this.organization = organization;
-            this.sftpOne = sftpOne;
+            this.sftpConnection = sftpConnection;
 
             /// Move uploaded files to /completed-uploads directory if it exists, otherwise create it and move the files to it.
             FileInfo file = new FileInfo(filePath);
-            string filepath = file.DirectoryName.ToString();
+            string fileDirectory = file.DirectoryName.ToString();
             // The archive folder sits beside the source file and is created here, before any
             // upload starts, so File.Move in UploadFiles has a destination.
-            completedUploadsDirectory = filepath + "/completed-uploads";
+            completedUploadsDirectory = fileDirectory + "/completed-uploads";
 
             if (!Directory.Exists(completedUploadsDirectory))
             {
@@ -96,8 +96,8 @@ namespace SFTPRemittanceUploadWPF
                 // The RTF path is the source path with its extension swapped, so remit.xml pairs
                 // with remit.rtf in the same folder. Its existence is not checked here; the
                 // RTFExists flag alone decides.
-                var RTFFileExists = Path.ChangeExtension(filePath, ".rtf");
-                localFiles.Add(RTFFileExists);
+                var rtfFilePath = Path.ChangeExtension(filePath, ".rtf");
+                localFiles.Add(rtfFilePath);
             }
 
             // Stored as a double so the percentage in UploadProgressChanged divides in floating
@@ -144,7 +144,7 @@ namespace SFTPRemittanceUploadWPF
             var uploadSuccessful = true;
             // The client is disposed at the end of this using block even when the catch path runs,
             // which releases the connection.
-            using (SftpClient sftp = new SftpClient(sftpOne.connection))
+            using (SftpClient sftp = new SftpClient(sftpConnection.connection))
             {
                 try
                 {
@@ -178,10 +178,10 @@ namespace SFTPRemittanceUploadWPF
                             // slash. The stream closes when this using block ends, before the
                             // move, because an open FileStream keeps the file locked. The move
                             // throws into the catch if the archive already holds that name.
-                            sftp.UploadFile(fin, sftpOne.remoteDirectory + organization + "/" + outputFileName);
+                            sftp.UploadFile(fin, sftpConnection.remoteDirectory + organization + "/" + outputFileName);
 
                             #region Check if file was uploaded... I guess
-                            if (sftp.GetAttributes($"{sftpOne.remoteDirectory+ organization + "/" + outputFileName}").Size == file.Length)
+                            if (sftp.GetAttributes($"{sftpConnection.remoteDirectory+ organization + "/" + outputFileName}").Size == file.Length)
                             {
                                 uploadSuccessful = true;
                             }
