@@ -173,10 +173,9 @@ namespace SFTPRemittanceUploadWPF
             if (fileValid)
             {
                 txtFileName = Path.GetFileName(file);
-                txtFilePath = file.ToString();
+                txtFilePath = file;
                 txtFilePathLabel.Text = txtFilePath;
                 rtfFilePath = Path.ChangeExtension(txtFilePath, ".rtf");
-                FileInfo rtfPath = new FileInfo(rtfFilePath);
 
                 if (File.Exists(rtfFilePath))
                 {

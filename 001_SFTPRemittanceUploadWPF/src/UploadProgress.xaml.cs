@@ -78,7 +78,7 @@ namespace SFTPRemittanceUploadWPF
 
             /// Move uploaded files to /completed-uploads directory if it exists, otherwise create it and move the files to it.
             FileInfo file = new FileInfo(filePath);
-            string fileDirectory = file.DirectoryName.ToString();
+            string fileDirectory = file.DirectoryName;
             // The archive folder sits beside the source file and is created here, before any
             // upload starts, so File.Move in UploadFiles has a destination.
             completedUploadsDirectory = fileDirectory + "/completed-uploads";
@@ -181,7 +181,7 @@ namespace SFTPRemittanceUploadWPF
                             sftp.UploadFile(fin, sftpConnection.remoteDirectory + organization + "/" + outputFileName);
 
                             #region Check if file was uploaded... I guess
-                            if (sftp.GetAttributes($"{sftpConnection.remoteDirectory+ organization + "/" + outputFileName}").Size == file.Length)
+                            if (sftp.GetAttributes(sftpConnection.remoteDirectory + organization + "/" + outputFileName).Size == file.Length)
                             {
                                 uploadSuccessful = true;
                             }
@@ -285,7 +285,7 @@ namespace SFTPRemittanceUploadWPF
 
             // The label shows the same count against the total, for example Upload Progress: 1 of
             // 2 Uploaded...
-            uploadProgressLabel.Content = $"Upload Progress: { e.ProgressPercentage.ToString()} of { totalNumberOfLocalFiles.ToString() } Uploaded...";
+            uploadProgressLabel.Content = $"Upload Progress: {e.ProgressPercentage} of {totalNumberOfLocalFiles} Uploaded...";
         }
     }
 }
