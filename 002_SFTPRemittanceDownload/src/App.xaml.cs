@@ -5,10 +5,6 @@
 using System;
 using System.Windows;
 
-using System.CodeDom.Compiler;
-using System.Windows.Automation;
-using System.Windows.Controls;
-
 namespace SFTPRemittanceDownload
 {
     public partial class App : Application

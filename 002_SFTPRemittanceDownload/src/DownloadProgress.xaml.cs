@@ -14,13 +14,8 @@ using System.ComponentModel;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Interop;
-
-using System.CodeDom.Compiler;
 using Renci.SshNet;
 using Renci.SshNet.Common;
-using System.Windows.Controls;
-using System.Windows.Automation;
-using System.Windows.Markup;
 
 namespace SFTPRemittanceDownload
 {
@@ -29,10 +24,10 @@ namespace SFTPRemittanceDownload
         /// <summary>
         /// Win32 calls that OnSourceInitialized uses to read and rewrite the window's style bits.
         /// </summary>
-        [System.Runtime.InteropServices.DllImport("user32.dll", SetLastError = true)]
+        [DllImport("user32.dll", SetLastError = true)]
         static extern int GetWindowLong(IntPtr hWnd, int nIndex);
 
-        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        [DllImport("user32.dll")]
         private static extern int SetWindowLong(IntPtr hWnd, int nIndex, int dwNewLong);
 
         private readonly SFTP _sftpConnection = null;
@@ -59,7 +54,7 @@ namespace SFTPRemittanceDownload
             _remoteSourceDirectory = remoteDirectory;
             _destinationDirectory = destinationDirectory;
             _remoteFiles = remoteFiles;
-            _totalNumberOfRemoteFiles = (double)remoteFiles.Count;
+            _totalNumberOfRemoteFiles = remoteFiles.Count;
 
             // Progress reports carry counts of finished files, not percentages, so the bar runs
             // from 0 to the number of files.

@@ -11,19 +11,12 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
-using System.Security;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Windows;
-using Microsoft.Win32;
 using Renci.SshNet;
 using Renci.SshNet.Common;
 using Renci.SshNet.Sftp;
-
-using System.CodeDom.Compiler;
-using System.Windows.Automation;
-using System.Windows.Controls;
-using System.Windows.Markup;
 
 namespace SFTPRemittanceDownload
 {
